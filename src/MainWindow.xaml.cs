@@ -12,6 +12,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ImageMagick;
+using ImageMagick.Drawing;
 using WFColorDialog = System.Windows.Forms.ColorDialog;
 using WFFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using WFDialogResult = System.Windows.Forms.DialogResult;
@@ -364,8 +365,8 @@ namespace ImageWatermarkWPF
             var pixels = img.GetPixels().ToByteArray(PixelMapping.BGRA)!;
             // BGRA uses 4 bytes per pixel, so the stride is Width × 4. A 600-pixel-wide preview
             // has rows of 2400 bytes.
-            var bmp = BitmapSource.Create(img.Width, img.Height, 96, 96,
-                System.Windows.Media.PixelFormats.Bgra32, null, pixels, img.Width * 4);
+            var bmp = BitmapSource.Create((int)img.Width, (int)img.Height, 96, 96,
+                System.Windows.Media.PixelFormats.Bgra32, null, pixels, (int)img.Width * 4);
             // Frozen so the bitmap created on the worker thread can be used by the UI thread.
             bmp.Freeze();
             return bmp;
