@@ -309,6 +309,7 @@ namespace ImageWatermarkWPF
             // sees.
             using var img = new MagickImage(inputPath);
             img.AutoOrient();
+            var fullWidth = img.Width;
 
             if (preview)
             {
@@ -348,7 +349,8 @@ namespace ImageWatermarkWPF
             // gives 0.5 and then 50 % fill opacity.
             new Drawables()
                 .Font("Arial")
-                .FontPointSize(size)
+                // The preview is shrunk, so its text is scaled by the same ratio to match the output.
+                .FontPointSize(preview ? size * (double)img.Width / fullWidth : size)
                 .FillColor(color)
                 .FillOpacity(new Percentage(opacity * 100.0))
                 .Gravity(gravity)
@@ -388,6 +390,9 @@ namespace ImageWatermarkWPF
             // loop.
             var items = _items.ToList();
             int done = 0, fail = 0;
+            // Output paths written in this batch, so a later file with the same output name is
+            // marked as an error instead of overwriting an earlier one.
+            var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             await Task.Run(() =>
             {
@@ -400,6 +405,7 @@ namespace ImageWatermarkWPF
                         // photo.heic becomes photo_wm.heic in the target folder. Running the batch
                         // again overwrites the earlier output.
                         var outPath = Path.Combine(outDir, Path.GetFileNameWithoutExtension(item.FullPath) + "_wm" + ext);
+                        if (written.Contains(outPath)) throw new IOException("Output name already used in this batch: " + outPath);
 
                         using var img = new MagickImage(item.FullPath);
                         img.AutoOrient();
@@ -440,6 +446,7 @@ namespace ImageWatermarkWPF
 
                         img.Composite(overlay, CompositeOperator.Over);
                         img.Write(outPath);
+                        written.Add(outPath);
 
                         // Item status is bound to the UI, so it is updated on the dispatcher
                         // thread.
