@@ -419,7 +419,7 @@ namespace ImageWatermarkWPF
                         string pos      = Dispatcher.Invoke(GetPosition);
 
                         MagickColor color = MagickColor.FromRgb(255, 255, 255);
-                        try { var ch = colorHex.StartsWith("#") ? colorHex : "#" + colorHex; color = new MagickColor(ch); } catch { }
+                        try { color = new MagickColor(colorHex.StartsWith("#") ? colorHex : "#" + colorHex); } catch { }
 
                         Gravity gravity = pos switch
                         {
